@@ -21,7 +21,7 @@ public sealed class StudioForm : Form
  header.Controls.Add(new Label(){Dock=DockStyle.Top,Height=32,Text="renretor / PHOTO STUDIO",ForeColor=Color.White,Font=new Font("Segoe UI",17,FontStyle.Bold)});root.Controls.Add(header,0,0);
  Button addFiles=Button("＋ เพิ่มรูป"),addFolder=Button("เพิ่มโฟลเดอร์"),removeFiles=Button("เอารูปที่เลือกออก"),clear=Button("ล้างรายการ"),saveRecipe=Button("บันทึกสูตร"),loadRecipe=Button("โหลดสูตร");
  addFiles.Click+=(_,_)=>AddFiles();
- addFolder.Click+=(_,_)=>{using FolderBrowserDialog d=new(){Description="เลือกรูปจากโฟลเดอร์นี้ (ไม่รวมโฟลเดอร์ย่อย)",UseDescriptionForTitle=true};if(d.ShowDialog()==DialogResult.OK)AddPaths([d.SelectedPath]);};
+ addFolder.Click+=(_,_)=>{using FolderBrowserDialog d=new(){Description="เลือกรูปจากโฟลเดอร์นี้ (ไม่รวมโฟลเดอร์ย่อย)"};if(d.ShowDialog()==DialogResult.OK)AddPaths([d.SelectedPath]);};
  removeFiles.Click+=(_,_)=>{foreach(var i in files.SelectedIndices.Cast<int>().OrderDescending().ToArray()){paths.RemoveAt(i);files.Items.RemoveAt(i);}QueuePreview();status.Text=$"มี {paths.Count} รูป · ส่งออก 10 รูปแรกต่อครั้ง";};
  clear.Click+=(_,_)=>{paths.Clear();files.Items.Clear();SetPreview(null);status.Text="ล้างเฉพาะรายการแล้ว ไฟล์ต้นฉบับยังอยู่";};
  saveRecipe.Click+=(_,_)=>SaveRecipe();loadRecipe.Click+=(_,_)=>LoadRecipe();
@@ -81,7 +81,7 @@ public sealed class StudioForm : Form
   Recipe recipe=Current();
   try{recipe.Validate();if(!string.IsNullOrEmpty(recipe.Logo)&&!File.Exists(recipe.Logo))throw new FileNotFoundException("หาไฟล์โลโก้ไม่พบ กรุณาเลือกใหม่");}
   catch(Exception ex){MessageBox.Show(this,ex.Message,"ตรวจการตั้งค่า");return;}
-  using FolderBrowserDialog destination=new(){Description="เลือกที่เก็บผลลัพธ์ โปรแกรมจะสร้างโฟลเดอร์ใหม่ให้",UseDescriptionForTitle=true};
+  using FolderBrowserDialog destination=new(){Description="เลือกที่เก็บผลลัพธ์ โปรแกรมจะสร้างโฟลเดอร์ใหม่ให้"};
   if(destination.ShowDialog()!=DialogResult.OK)return;
   lastDirectory=Path.Combine(destination.SelectedPath,$"PhotoStudio-{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid().ToString("N")[..6]}");
   string[] batch=paths.Take(10).ToArray();
