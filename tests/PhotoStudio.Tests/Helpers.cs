@@ -5,8 +5,9 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Reflection;
+using Xunit;
 
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 namespace Renretor.PhotoStudio.Tests;
 
 internal static class Helpers
@@ -33,6 +34,26 @@ internal static class Helpers
     public static void SetField(object o, string name, object? value) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(o, value);
     public static object? Call(object o, string name, params object[] args) => o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(o, args);
     public static Button Button(Control root, string text) => root.Controls.Cast<Control>().Select(c => c is Button b && b.Text == text ? b : Button(c, text)).FirstOrDefault(b => b != null)!;
+    // Answers each modal dialog from inside its message loop: a folder or file dialog gets the
+    // given path, typed as a user types it, and is confirmed (cancelled when the path is null); a
+    // message box is closed and its "caption: text" kept.
+    static System.Windows.Forms.Timer? answering;
+    public static List<string> Answer(string? path)
+    {
+        List<string> messages = []; answering?.Dispose(); answering = new System.Windows.Forms.Timer { Interval = 50 };
+        answering.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible) is not { } dialog) return;
+            var name = All(dialog).OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown); var tree = All(dialog).OfType<TreeView>().FirstOrDefault();
+            if (path == null || (name ?? (Control?)tree) == null) { messages.Add(dialog.Text + ": " + dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog)); dialog.Close(); return; }
+            if (tree != null) ((FolderBrowserDialog)tree.GetType().GetField("parentDialog", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tree)).SelectedPath = path; else name!.Text = path;
+            All(dialog).OfType<Button>().First(b => b.Text is "Open" or "Save" or "OK").PerformClick();
+        };
+        answering.Start(); return messages;
+    }
+    static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
+    public static void Pump(Func<bool> until) { for (int i = 0; i < 600 && !until(); i++) { Application.DoEvents(); Thread.Sleep(20); } Assert.True(until()); }
+
     public static int Dark(Bitmap bmp, Rectangle area) { int n = 0; for (int x = area.Left; x < area.Right; x++) for (int y = area.Top; y < area.Bottom; y++) if (bmp.GetPixel(x, y).GetBrightness() < .6f) n++; return n; }
 }
 
