@@ -1,6 +1,7 @@
 /*
  * Shared test helpers: temporary folders, sample photos, a TIFF with an orientation tag,
- * reflection into StudioForm's private members and a progress sink that reports synchronously.
+ * reflection into StudioForm's private members, answering modal dialogs, pumping the message loop
+ * and a progress sink that reports synchronously.
  */
 using System.Drawing;
 using System.Drawing.Imaging;
