@@ -90,11 +90,11 @@ public static class Imaging
         // A name taken from the source file can exceed the recipe's 60-character limit, so it is
         // cut to 80 characters and trailing dots and spaces are dropped.
         string prefix=string.IsNullOrWhiteSpace(recipe.Prefix)?Path.GetFileNameWithoutExtension(input):recipe.Prefix; if(prefix.Length>80)prefix=prefix[..80]; prefix=prefix.TrimEnd('.',' '); string ext=recipe.Format=="PNG"?".png":".jpg";
-        var tmp=Path.Combine(directory,$".photo-studio-{Guid.NewGuid():N}.tmp"); try { using (var mem=new FileStream(tmp,FileMode.CreateNew,FileAccess.Write)) { if(recipe.Format=="PNG")bmp.Save(mem,ImageFormat.Png); else { var codec=ImageCodecInfo.GetImageEncoders().First(c=>c.FormatID==ImageFormat.Jpeg.Guid); using var p=new EncoderParameters(1); p.Param[0]=new EncoderParameter(Encoder.Quality,(long)recipe.Quality); bmp.Save(mem,codec,p); } }
+        var tmp=Path.Combine(directory,$".photo-studio-{Guid.NewGuid():N}.tmp"); try { using (var stream=new FileStream(tmp,FileMode.CreateNew,FileAccess.Write)) { if(recipe.Format=="PNG")bmp.Save(stream,ImageFormat.Png); else { var codec=ImageCodecInfo.GetImageEncoders().First(c=>c.FormatID==ImageFormat.Jpeg.Guid); using var p=new EncoderParameters(1); p.Param[0]=new EncoderParameter(Encoder.Quality,(long)recipe.Quality); bmp.Save(stream,codec,p); } }
         // Tries prefix-001.jpg, then prefix-001-1.jpg and so on. Only a clash with an existing
         // file moves on to the next name; other failures propagate. The finally deletes the
         // temporary file if no move happened.
-        for(int c=0;c<10000;c++){string dir=directory;string candidate=Path.Combine(dir,$"{prefix}-{index:000}{(c==0?"":$"-{c}")}{ext}"); try{File.Move(tmp,candidate,overwrite:false);return candidate;}catch(IOException)when(File.Exists(candidate)){}}
+        for(int c=0;c<10000;c++){string candidate=Path.Combine(directory,$"{prefix}-{index:000}{(c==0?"":$"-{c}")}{ext}"); try{File.Move(tmp,candidate,overwrite:false);return candidate;}catch(IOException)when(File.Exists(candidate)){}}
         throw new IOException("มีไฟล์ชื่อซ้ำมากเกินไป กรุณาเลือกโฟลเดอร์อื่น");
         } finally { if(File.Exists(tmp)) File.Delete(tmp); }
     }
