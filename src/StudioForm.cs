@@ -87,9 +87,9 @@ public sealed class StudioForm : Form
   string[] batch=paths.Take(10).ToArray();
   busy=true;debounce.Stop();actions.Enabled=settings.Enabled=files.Enabled=export.Enabled=openFolder.Enabled=false;cancel.Enabled=true;
   progress.Value=0;progress.Maximum=batch.Length;cancellation=new CancellationTokenSource();
-  Progress<(int Done,string Name)> report=new(p=>{progress.Value=p.Done;status.Text=$"ประมวลผล {p.Done}/{batch.Length} · {p.Name}";});
+  Progress<(int Done,string File)> report=new(p=>{progress.Value=p.Done;status.Text=$"ประมวลผล {p.Done}/{batch.Length} · {p.File}";});
   try{
-   (int ok,List<string> failures,bool stopped)=await Task.Run(()=>Imaging.ExportTrial(batch,lastDirectory!,recipe,cancellation!.Token,report));
+   (int ok,List<string> failures,bool stopped)=await Task.Run(()=>Imaging.ExportTrial(batch,lastDirectory,recipe,cancellation!.Token,report));
    string text=$"{(stopped?"หยุดแล้ว":"เสร็จแล้ว")} · สำเร็จ {ok} รูป · ไม่สำเร็จ {failures.Count} รูป";
    if(paths.Count>10)text+=$"\nรุ่นทดลองประมวลผลเฉพาะ {10} รูปแรกจาก {paths.Count} รูป";
    if(failures.Count>0)text+="\n\n"+string.Join("\n",failures);
