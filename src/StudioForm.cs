@@ -1,3 +1,8 @@
+/*
+ * The main window: a photo list filled from dialogs or by drag and drop, the export settings with
+ * a debounced live preview of the selected photo, recipes saved and loaded as JSON, and an export
+ * into a new folder that can be stopped and then opened.
+ */
 using System.Text.Json;
 
 namespace Renretor.PhotoStudio;
